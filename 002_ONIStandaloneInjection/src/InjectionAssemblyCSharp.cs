@@ -77,6 +77,7 @@ namespace ONIStandaloneInjection
 
             PatchAssemblyCSharp patchAssemblyCSharp = new PatchAssemblyCSharp();
             patchAssemblyCSharp.Patch(assemblyCSharp, assemblyCSharpFirstpass);
+            Firstpass(assemblyCSharpFirstpass);
 
             assemblyCSharp.Write(assemblyCSharpPath);
             assemblyCSharpFirstpass.Write(assemblyCSharpFirstpassPath);
