@@ -174,6 +174,8 @@ namespace ONI {
 			lock (this._notfound) {
 				// 从黑名单类移除已经添加过的内容
 				var a = new KeyValueRead(FileName + "_black.txt");
+				if ( File.Exists( FileName + "_black.txt" ) )
+					a.Reload();
 				var tmp = new HashSet<string>( a.Kv.Keys );
 				// Texts already listed in the black file are left out of the export.
 				_notfound.ExceptWith( tmp );
