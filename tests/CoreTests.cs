@@ -51,7 +51,7 @@ public class CoreTests {
 		File.WriteAllText( Path.Combine( folder, "debug.txt" ), "" );
 		File.WriteAllText( Path.Combine( folder, "oni.txt" ), "Hello-@#->Hallo\n" );
 		File.WriteAllText( Path.Combine( folder, "oni_black.txt" ), "Skip me-@#->\n" );
-		var example = ToolTests.Start( Path.Combine( System.AppDomain.CurrentDomain.BaseDirectory, "ONIExample.exe" ), folder );
+		var example = ToolTests.Start( Path.Combine( ToolTests.Bin, "ONIExample.exe" ), folder );
 
 		string line = "Hello";
 		for ( int i = 0; line == "Hello" && i < 50; i++ ) {
@@ -66,8 +66,9 @@ public class CoreTests {
 			Thread.Sleep( 100 );
 		example.Kill();
 
-		Assert.Contains( "Not found", File.ReadAllText( exported ) );
-		Assert.DoesNotContain( "Skip me", File.ReadAllText( exported ) );
-		Assert.DoesNotContain( "Hallo", File.ReadAllText( exported ) );
+		var texts = File.ReadAllText( exported );
+		Assert.Contains( "Not found", texts );
+		Assert.DoesNotContain( "Skip me", texts );
+		Assert.DoesNotContain( "Hallo", texts );
 	}
 }

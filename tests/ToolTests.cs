@@ -8,7 +8,7 @@ using Mono.Cecil.Cil;
 using Xunit;
 
 public class ToolTests {
-	private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+	public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
 
 	// A fresh stand-in game with the tool's files in its folder "tool"; returns the game folder.
 	private static string NewGame() {
