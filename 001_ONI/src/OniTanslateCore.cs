@@ -170,7 +170,7 @@ namespace ONI {
 			}
 		}
 		private void Saved() {
-			string contnets = "";
+			string contents = "";
 			lock (this._notfound) {
 				// 从黑名单类移除已经添加过的内容
 				var a = new KeyValueRead(FileName + "_black.txt");
@@ -183,9 +183,9 @@ namespace ONI {
 				var t = new HashSet<string>( _tr.Values );
 				_notfound.ExceptWith( t );
 				//导出没有翻译的文本
-				contnets = string.Join( "-@#->\r\n", _notfound.ToArray() );
+				contents = string.Join( "-@#->\r\n", _notfound.ToArray() );
 			}
-			File.WriteAllText( FileName + "_notfound.txt", contnets );
+			File.WriteAllText( FileName + "_notfound.txt", contents );
 		}
 
 		private void Reload() {

@@ -20,14 +20,14 @@ namespace ONIStandaloneInjection
     {
         public void Injection()
         {
-            List<string> searchPathes = new List<string>();
-            searchPathes.Add(@".\");
-            searchPathes.Add(@"..\");
+            List<string> searchPaths = new List<string>();
+            searchPaths.Add(@".\");
+            searchPaths.Add(@"..\");
 
             string appPath = AppDomain.CurrentDomain.BaseDirectory;
 
             string oniPath = null;
-            foreach (var path in searchPathes)
+            foreach (var path in searchPaths)
             {
                 // The tool's own folder is tried before its parent; the first folder holding the
                 // executable wins.
@@ -87,11 +87,11 @@ namespace ONIStandaloneInjection
         /// Counters are shared across all types of one library and keyed per type, method and
         /// string.
         /// </summary>
-        private void ImportText(AssemblyDefinition assembiy, KeyValueRead kv)
+        private void ImportText(AssemblyDefinition assembly, KeyValueRead kv)
         {
             Dictionary<string, int> numdict = new Dictionary<string, int>();
 
-            foreach (TypeDefinition item in assembiy.MainModule.Types)
+            foreach (TypeDefinition item in assembly.MainModule.Types)
             {
                 ImportText(kv, item, numdict);
             }
@@ -136,14 +136,14 @@ namespace ONIStandaloneInjection
             }
         }
 
-        private void Firstpass(AssemblyDefinition assembiy)
+        private void Firstpass(AssemblyDefinition assembly)
         {
             // First calls throw if TMP_Text or m_fontAsset is absent.
-            MethodReference loadMethod = assembiy.MainModule.Import(typeof(OniTanslateCore).GetMethod("LoadFont", Type.EmptyTypes));
-            FieldDefinition fontAsset = assembiy.MainModule.Types.Where(w => w.Name == "TMP_Text").First().Fields.Where(f => f.Name == "m_fontAsset").First();
+            MethodReference loadMethod = assembly.MainModule.Import(typeof(OniTanslateCore).GetMethod("LoadFont", Type.EmptyTypes));
+            FieldDefinition fontAsset = assembly.MainModule.Types.Where(w => w.Name == "TMP_Text").First().Fields.Where(f => f.Name == "m_fontAsset").First();
 
             HashSet<string> addSetmFontAsset = new HashSet<string>() { "LoadFontAsset", "SetArraySizes", "GenerateTextMesh" };
-            foreach (MethodDefinition method in assembiy.MainModule.Types.SelectMany(s => s.Methods).Where(w => addSetmFontAsset.Contains(w.Name)))
+            foreach (MethodDefinition method in assembly.MainModule.Types.SelectMany(s => s.Methods).Where(w => addSetmFontAsset.Contains(w.Name)))
             {
                 ILProcessor processor = method.Body.GetILProcessor();
 

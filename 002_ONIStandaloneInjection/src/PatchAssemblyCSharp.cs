@@ -9,18 +9,18 @@ namespace ONIStandaloneInjection
 {
     internal class PatchAssemblyCSharp
     {
-        public void Patch(AssemblyDefinition assembiy, AssemblyDefinition firstpass)
+        public void Patch(AssemblyDefinition assembly, AssemblyDefinition firstpass)
         {
-            CrewRationsEntry(assembiy, firstpass); // 船员口粮(食品)类型显示
+            CrewRationsEntry(assembly, firstpass); // 船员口粮(食品)类型显示
         }
 
         /// <summary>
         /// Swaps the ration row's Name field load for the Id field on the same Resource. Any
         /// unexpected shape returns without changes.
         /// </summary>
-        private void CrewRationsEntry(AssemblyDefinition assembiy, AssemblyDefinition firstpass)
+        private void CrewRationsEntry(AssemblyDefinition assembly, AssemblyDefinition firstpass)
         {
-            var item = assembiy.MainModule.Types.FirstOrDefault(w => w.Name == "CrewRationsEntry")?.Methods.FirstOrDefault(w => w.Name == "Refresh");
+            var item = assembly.MainModule.Types.FirstOrDefault(w => w.Name == "CrewRationsEntry")?.Methods.FirstOrDefault(w => w.Name == "Refresh");
             if (item == null)
             {
                 return;
@@ -53,7 +53,7 @@ namespace ONIStandaloneInjection
                 return;
             }
             var id = resourceType.Fields.FirstOrDefault(f => f.Name == "Id");
-            var fieldRef = assembiy.MainModule.Import(id);
+            var fieldRef = assembly.MainModule.Import(id);
             // The new load is inserted before the old one is removed, so the anchor instruction
             // still exists during insertion.
             processor.InsertAfter(result.instruction, processor.Create(OpCodes.Ldfld, fieldRef));
