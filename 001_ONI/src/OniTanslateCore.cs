@@ -46,7 +46,7 @@ namespace ONI {
 
 		public static string Concat( object arg0, object arg1 ) {
 			// Text(object) binds to the params object[] overload, so each call returns a
-			// one-element array and [0] takes the translated value.
+			// one-element array and [0] takes the translated str1.
 			return string.Concat( Text( arg0 )[ 0 ], Text( arg1 )[ 0 ] );
 		}
 
@@ -103,17 +103,17 @@ namespace ONI {
 					var match = Reg.Match( str );
 					if ( match.Success ) {
 						var key = match.Groups[ 1 ].Value.Replace( "\\n", "\n" ).Replace( "\\t", "\t" );
-						var str1 = match.Groups[ 2 ].Value.Replace( "\\n", "\n" ).Replace( "\\t", "\t" );
+						var value = match.Groups[ 2 ].Value.Replace( "\\n", "\n" ).Replace( "\\t", "\t" );
 						// An empty translation maps the key to itself unless skipempty is set, in
 						// which case the line adds nothing.
-						if ( string.IsNullOrEmpty( str1 ) ) {
+						if ( string.IsNullOrEmpty( value ) ) {
 							if ( skipempty )
 								continue;
-							str1 = key;
+							value = key;
 						}
 						// On duplicate keys the first line in the file wins.
 						if ( !dictionary.ContainsKey( key ) )
-							dictionary.Add( key, str1 );
+							dictionary.Add( key, value );
 					}
 					if ( reader.EndOfStream )
 						break;
@@ -156,7 +156,7 @@ namespace ONI {
 				if ( File.Exists( "debug.txt" ) ) {
 					_debug = true;
 					try {
-						Saved();
+						Save();
 					} catch ( Exception ) {
 					}
 
@@ -169,14 +169,14 @@ namespace ONI {
 				Thread.Sleep( 10000 );
 			}
 		}
-		private void Saved() {
+		private void Save() {
 			string contents = "";
 			lock (this._notfound) {
 				// 从黑名单类移除已经添加过的内容
-				var a = new KeyValueRead(FileName + "_black.txt");
+				var black = new KeyValueRead(FileName + "_black.txt");
 				if ( File.Exists( FileName + "_black.txt" ) )
-					a.Reload();
-				var tmp = new HashSet<string>( a.Kv.Keys );
+					black.Reload();
+				var tmp = new HashSet<string>( black.Kv.Keys );
 				// Texts already listed in the black file are left out of the export.
 				_notfound.ExceptWith( tmp );
 				//从没有找到的文本里移除包含所有翻译了的内容

@@ -40,10 +40,10 @@ namespace ONIStandaloneInjection
                 return;
             }
 
-            var next = instructions[result.index - 1];
+            var previous = instructions[result.index - 1];
 
             // Guards that the Name belongs to the amount just fetched, not to some other resource.
-            if (!(next.Operand is MethodReference method) || method.FullName != "Klei.AI.Amount Klei.AI.AmountInstance::get_amount()")
+            if (!(previous.Operand is MethodReference method) || method.FullName != "Klei.AI.Amount Klei.AI.AmountInstance::get_amount()")
             {
                 return;
             }
