@@ -24,7 +24,7 @@ namespace ONI {
 
 		private static object[] Text( params object[] values ) {
 			return (from obj in values
-					select (obj is string s)?(object)Oni.GetString( s ): obj).ToArray();
+					select (obj is string s)?Oni.GetString( s ): obj).ToArray();
 		}
 
 		public static string Concat( params string[] values ) {
@@ -176,12 +176,10 @@ namespace ONI {
 				var black = new KeyValueRead(FileName + "_black.txt");
 				if ( File.Exists( FileName + "_black.txt" ) )
 					black.Reload();
-				var tmp = new HashSet<string>( black.Kv.Keys );
 				// Texts already listed in the black file are left out of the export.
-				_notfound.ExceptWith( tmp );
+				_notfound.ExceptWith( black.Kv.Keys );
 				//从没有找到的文本里移除包含所有翻译了的内容
-				var t = new HashSet<string>( _tr.Values );
-				_notfound.ExceptWith( t );
+				_notfound.ExceptWith( _tr.Values );
 				//导出没有翻译的文本
 				contents = string.Join( "-@#->\r\n", _notfound.ToArray() );
 			}

@@ -108,7 +108,7 @@ namespace ONIStandaloneInjection
             {
                 if (method.Body != null)
                 {
-                    foreach (Instruction instruction in method.Body.GetILProcessor().Body.Instructions)
+                    foreach (Instruction instruction in method.Body.Instructions)
                     {
                         if (instruction.OpCode == OpCodes.Ldstr)
                         {
