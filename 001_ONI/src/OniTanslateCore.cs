@@ -46,7 +46,7 @@ namespace ONI {
 
 		public static string Concat( object arg0, object arg1 ) {
 			// Text(object) binds to the params object[] overload, so each call returns a
-			// one-element array and [0] takes the translated str1.
+			// one-element array and [0] takes the translated value.
 			return string.Concat( Text( arg0 )[ 0 ], Text( arg1 )[ 0 ] );
 		}
 
